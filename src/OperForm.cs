@@ -65,7 +65,7 @@ namespace OperDLL
 	
 		public static void SaveXmlStr(string text)
 		{
-			string rootdir = System.Windows.Forms.Application.StartupPath + "\\xmlfile\\";
+			string rootdir = Path.Combine(System.Windows.Forms.Application.StartupPath, "xmlfile") + Path.DirectorySeparatorChar;
 			if (!Directory.Exists(rootdir))
 			{
 				Directory.CreateDirectory(rootdir);
@@ -79,10 +79,17 @@ namespace OperDLL
 			fs1.Close();
 		}
 
-		static WebClient wb;
+		static WebClient wb = new WebClient();
 
 		public static void mWrite(string text)
 		{
+			try
+			{
+				File.AppendAllText(Path.Combine(Application.StartupPath, "log.txt"), DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " " + text + "\r\n");
+			}
+			catch (Exception)
+			{
+			}
 		}
 
 		static IDbConnection connection = null;
@@ -223,7 +230,7 @@ namespace OperDLL
 				String sql;
 				String retstr, FPHM, FPDM, qd_detail, detail, ret_detail, retstr_main, retstr_detail;
 				int count = 0;
-				string curPath = Application.StartupPath + "\\skfpdb.db";
+				string curPath = Path.Combine(Application.StartupPath, "skfpdb.db");
 				String filepath = "C:/fc.dll";
 
 				mWrite("path:" + curPath);

@@ -436,6 +436,30 @@ namespace OperDLL
 
 
 		/// <summary> 
+		/// 转义json字符串中的引号、反斜杠和控制字符 
+		/// </summary> 
+		private static string JsonEscape(string value)
+		{
+			StringBuilder escaped = new StringBuilder();
+			foreach (char c in value)
+			{
+				if (c == '"' || c == '\\')
+				{
+					escaped.Append('\\').Append(c);
+				}
+				else if (c < ' ')
+				{
+					escaped.Append("\\u" + ((int)c).ToString("x4"));
+				}
+				else
+				{
+					escaped.Append(c);
+				}
+			}
+			return escaped.ToString();
+		}
+
+		/// <summary> 
 		/// 将DataTable转换为适合easyui的json格式 
 		/// </summary> 
 		/// <param name="table">DataTable类型的数据</param> 
@@ -454,11 +478,11 @@ namespace OperDLL
 					{
 						if (j < table.Columns.Count - 1)
 						{
-							JsonString.Append("\"" + table.Columns[j].ColumnName.ToString() + "\":" + "\"" + table.Rows[i][j].ToString() + "\",");
+							JsonString.Append("\"" + table.Columns[j].ColumnName.ToString() + "\":" + "\"" + JsonEscape(table.Rows[i][j].ToString()) + "\",");
 						}
 						else if (j == table.Columns.Count - 1)
 						{
-							JsonString.Append("\"" + table.Columns[j].ColumnName.ToString() + "\":" + "\"" + table.Rows[i][j].ToString() + "\"");
+							JsonString.Append("\"" + table.Columns[j].ColumnName.ToString() + "\":" + "\"" + JsonEscape(table.Rows[i][j].ToString()) + "\"");
 						}
 					}
 					if (i == table.Rows.Count - 1)

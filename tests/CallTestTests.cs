@@ -79,8 +79,8 @@ namespace OperDLL.Tests
 		public void GetSqlRetReturnsTheRowsAsJson()
 		{
 			call.RunSqlRet("create table T (A text, B bit)", dbpath);
-			call.RunSqlRet("insert into T values ('a', 1), ('b', 0)", dbpath);
-			Assert.Equal("[{\"A\":\"a\",\"B\":\"True\"},{\"A\":\"b\",\"B\":\"False\"}]", call.GetSqlRet("select * from T", dbpath));
+			call.RunSqlRet("insert into T values ('a', 1), ('b\"\\' || char(10), 0)", dbpath);
+			Assert.Equal("[{\"A\":\"a\",\"B\":\"True\"},{\"A\":\"b\\\"\\\\\\u000a\",\"B\":\"False\"}]", call.GetSqlRet("select * from T", dbpath));
 		}
 
 		[Fact]

@@ -129,16 +129,15 @@ namespace OperDLL
 		/// <summary>
 		/// 用于SQLite数据库创建DataTable(返回DataTable);
 		/// </summary>
-		/// <param name="string_0">SQL语句字符串;</param>
+		/// <param name="sql">SQL语句字符串;</param>
 		/// <returns></returns>
-		public static DataTable InitTable(string string_0, string dbpath, params object[] values)
+		public static DataTable InitTable(string sql, string dbpath, params object[] values)
 		{
-			DataTable list_System_Data_DataTable;
-			list_System_Data_DataTable = new DataTable();
+			DataTable dt = new DataTable();
 			try
 			{
 				IDbCommand dbCommand = connection.CreateCommand();
-				dbCommand.CommandText = string_0;
+				dbCommand.CommandText = sql;
 				for (int p = 0; p < values.Length; p++)
 				{
 					IDbDataParameter parameter = dbCommand.CreateParameter();
@@ -147,7 +146,7 @@ namespace OperDLL
 					dbCommand.Parameters.Add(parameter);
 				}
 				IDataReader dataReader = dbCommand.ExecuteReader();
-				list_System_Data_DataTable.Load(dataReader);
+				dt.Load(dataReader);
 				dataReader.Close();
 			}
 			catch (ConstraintException)
@@ -157,7 +156,7 @@ namespace OperDLL
 			{
 				mWrite("152:open " + e.Message);
 			}
-			return list_System_Data_DataTable;
+			return dt;
 		}
 
 

@@ -100,7 +100,6 @@ namespace OperDLL
 		/// <returns></returns>
 		private static String CreateConnstr(string dbpath)
 		{
-			String connstr = string.Empty;
 			return String.Format("Data Source={0};Pooling=true;Password=YOUR_DB_PASSWORD;", dbpath);
 		}
 		/// <summary>
@@ -227,7 +226,7 @@ namespace OperDLL
 			{
 				DataTable dt_fp, dt_detail;
 				String sql;
-				String retstr, FPHM, FPDM, qd_detail, detail, ret_detail, retstr_main, retstr_detail;
+				String retstr, FPHM, FPDM, qd_detail, ret_detail, retstr_main, retstr_detail;
 				int count = 0;
 				string curPath = Path.Combine(Application.StartupPath, "skfpdb.db");
 				String filepath = "C:/fc.dll";
@@ -254,7 +253,6 @@ namespace OperDLL
 
 				retstr_main = "";
 				retstr_detail = "";
-				detail = "";
 
 				for (int i = 0; i < allcount; i++)
 				{
@@ -269,12 +267,12 @@ namespace OperDLL
 						String col = dc.ColumnName;
 						Object ov = dt_fp.Rows[i][col];
 						String compnent = ov.ToString();
-						if (String.Equals(compnent.ToString(), "True"))
+						if (String.Equals(compnent, "True"))
 						{
 							compnent = "1";
 						}
 						else
-						if (String.Equals(compnent.ToString(), "False"))
+						if (String.Equals(compnent, "False"))
 						{
 							compnent = "0";
 						}
@@ -311,12 +309,12 @@ namespace OperDLL
 							String col = dc.ColumnName;
 							Object ov = dt_detail.Rows[j][col];
 							String compnent = ov.ToString();
-							if (String.Equals(compnent.ToString(), "True"))
+							if (String.Equals(compnent, "True"))
 							{
 								compnent = "1";
 							}
 							else
-							if (String.Equals(compnent.ToString(), "False"))
+							if (String.Equals(compnent, "False"))
 							{
 								compnent = "0";
 							}
@@ -350,12 +348,12 @@ namespace OperDLL
 							String col = dc.ColumnName;
 							Object ov = dt_detail.Rows[j][col];
 							String compnent = ov.ToString();
-							if (String.Equals(compnent.ToString(), "True"))
+							if (String.Equals(compnent, "True"))
 							{
 								compnent = "1";
 							}
 							else
-							if (String.Equals(compnent.ToString(), "False"))
+							if (String.Equals(compnent, "False"))
 							{
 								compnent = "0";
 							}
@@ -477,11 +475,11 @@ namespace OperDLL
 					{
 						if (j < table.Columns.Count - 1)
 						{
-							JsonString.Append("\"" + table.Columns[j].ColumnName.ToString() + "\":" + "\"" + JsonEscape(table.Rows[i][j].ToString()) + "\",");
+							JsonString.Append("\"" + table.Columns[j].ColumnName + "\":" + "\"" + JsonEscape(table.Rows[i][j].ToString()) + "\",");
 						}
 						else if (j == table.Columns.Count - 1)
 						{
-							JsonString.Append("\"" + table.Columns[j].ColumnName.ToString() + "\":" + "\"" + JsonEscape(table.Rows[i][j].ToString()) + "\"");
+							JsonString.Append("\"" + table.Columns[j].ColumnName + "\":" + "\"" + JsonEscape(table.Rows[i][j].ToString()) + "\"");
 						}
 					}
 					if (i == table.Rows.Count - 1)

@@ -6,13 +6,13 @@ namespace OperDLL
 		{
 			OperForm.GetFpXmlstr(aswhere, dbpath);
 		}
-		public int RunSqlRet(string aswhere, string dbpath)
+		public int RunSqlRet(string sql, string dbpath)
 		{
-			return OperForm.ExcuteSQL_Method(aswhere, dbpath);
+			return OperForm.ExcuteSQL_Method(sql, dbpath);
 		}
-		public string GetSqlRet(string aswhere, string dbpath)
+		public string GetSqlRet(string sql, string dbpath)
 		{
-			return OperForm.Get_sql_Result(aswhere, dbpath);
+			return OperForm.Get_sql_Result(sql, dbpath);
 		}
 	}
 }

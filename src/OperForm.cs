@@ -525,14 +525,14 @@ namespace OperDLL
 
 		public static int ExcuteSQL_Method(String msql, string dbpath)
 		{
-			int retstr = 0;
+			int retcount = 0;
 			try
 			{
 				m_InitConnection(dbpath);
 
 				IDbCommand dbCommand = connection.CreateCommand();
 				dbCommand.CommandText = msql;
-				retstr=dbCommand.ExecuteNonQuery();
+				retcount=dbCommand.ExecuteNonQuery();
 
 			}
 			catch (Exception ex)
@@ -548,7 +548,7 @@ namespace OperDLL
 				}
 
 			}
-			return retstr;
+			return retcount;
 		}
 
 
